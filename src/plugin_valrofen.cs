@@ -683,7 +683,7 @@ namespace plugins
                 // The provider's municipality decides below whether the service counts as local.
                 int prestadorCodigoMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
                 int codigoMunicipioPrestacao = i.Servico.CodigoMunicipio;
-                int municipioTomadorServico = 0;
+                int municipioTomadorServico = i.Tomador.Endereco.CodigoMunicipio;
 
                 tcInfDeclaracaoPrestacaoServico s = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico;
                 tcValoresDeclaracaoServico valores = s.Servico.Valores;

@@ -60,7 +60,7 @@ public class PluginValrofenTests : IDisposable
         Assert.Equal("10006" + "0000012345" + "000007" + "01032024" + "05032024", linhas[0]);
 
         Assert.Equal("2RPS  00000000004505032024", linhas[1]);
-        Assert.StartsWith("3" + "12345678909   " + "Cliente 45".PadRight(80) + "0000000000" + "00000000000000000000", linhas[2]);
+        Assert.StartsWith("3" + "12345678909   " + "Cliente 45".PadRight(80) + "0000000555" + "00000000000000000000", linhas[2]);
         Assert.Equal("S/N       ", linhas[2].Substring(260, 10));
         Assert.Equal("SAO PAULO".PadRight(40) + "SP" + "01001000" + "N", linhas[2].Substring(365));
         Assert.StartsWith("4" + "0620100" + "SP3550308" + "R1" + "00000095000" + "00000000000" + "00000095000" + "0500", linhas[3]);

@@ -738,7 +738,6 @@ namespace plugins
                         logradouro_bairro = s.Tomador.Endereco.Bairro;
                         logradouro_uf = s.Tomador.Endereco.Uf;
                         logradouro_CEP = s.Tomador.Endereco.Cep;
-                        municipioTomadorServico = s.Tomador.Endereco.CodigoMunicipio;
 
                         // A missing, blank or "0" street number is written as "S/N".
                         if (s.Tomador.Endereco.Numero == null || s.Tomador.Endereco.Numero.Trim().Equals("") || s.Tomador.Endereco.Numero.Trim().Equals("0"))

@@ -612,7 +612,7 @@ namespace plugins
         {
             // A foreign taker (UF "EX") gets the fixed text "PFNI" in 15 characters. Otherwise the
             // document has its '.', '/' and '-' removed and is fitted to 14 characters.
-            if (pInfDecPresServ.Tomador.Endereco.Uf == "EX")
+            if (pInfDecPresServ.Tomador.Endereco?.Uf == "EX")
             {
                 return alfa("PFNI", 15);
             }
@@ -683,7 +683,7 @@ namespace plugins
                 // The provider's municipality decides below whether the service counts as local.
                 int prestadorCodigoMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
                 int codigoMunicipioPrestacao = i.Servico.CodigoMunicipio;
-                int municipioTomadorServico = i.Tomador.Endereco.CodigoMunicipio;
+                int municipioTomadorServico = i.Tomador?.Endereco?.CodigoMunicipio ?? 0;
 
                 tcInfDeclaracaoPrestacaoServico s = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico;
                 tcValoresDeclaracaoServico valores = s.Servico.Valores;
@@ -710,7 +710,7 @@ namespace plugins
                 int tomadorCodigoMunicipio = 0;
 
                 int LogradouroCodMunicipio = 0;
-                string IndicadorImportacaoExportacao = (s.Tomador.Endereco.Uf.Equals("EX", StringComparison.OrdinalIgnoreCase)) ? "S" : "N";
+                string IndicadorImportacaoExportacao = ("EX".Equals(s.Tomador?.Endereco?.Uf, StringComparison.OrdinalIgnoreCase)) ? "S" : "N";
 
                 if (s.Tomador != null)
                 {
@@ -822,7 +822,7 @@ namespace plugins
                 {
                     exigibilidadeISS = "7";
                     logradouroUF_local = logradouro_uf;
-                    LogradouroCodMunicipio = s.Tomador.Endereco.CodigoMunicipio;
+                    LogradouroCodMunicipio = tomadorCodigoMunicipio;
                 }
 
                 // Simples Nacional takes precedence over every other code and gives "5".

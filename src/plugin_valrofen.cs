@@ -783,15 +783,13 @@ namespace plugins
 
                 switch (s.Servico.ExigibilidadeISS)
                 {
-                    case 1:
-                        exigibilidadeISS = "1";
-                        break;
                     case 2:
                         exigibilidadeISS = "6";
                         break;
                     case 3:
                         exigibilidadeISS = "6";
                         break;
+                    case 1:
                     case 4:
                         if (prestadorCodigoMunicipio == codigoMunicipioPrestacao)
                             exigibilidadeISS = "1";
@@ -810,17 +808,15 @@ namespace plugins
                 }
 
                 string logradouroUF_local = "";
-                // A local service uses the provider's UF and municipality with code "1". Otherwise
-                // the taker's UF and municipality are used with code "7".
+                // A local service uses the provider's UF and municipality. Otherwise the taker's UF
+                // and municipality are used.
                 if (prestadorCodigoMunicipio == codigoMunicipioPrestacao)
                 {
-                    exigibilidadeISS = "1";
                     logradouroUF_local = envio.ComplementoLote.DadosPrestador.Endereco.Uf;
                     LogradouroCodMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
                 }
                 else
                 {
-                    exigibilidadeISS = "7";
                     logradouroUF_local = logradouro_uf;
                     LogradouroCodMunicipio = tomadorCodigoMunicipio;
                 }

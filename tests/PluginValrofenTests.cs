@@ -73,13 +73,15 @@ public class PluginValrofenTests : IDisposable
         Assert.StartsWith("4" + "0620100" + "MG3106200" + "A7", linhas[7]);
         Assert.Equal(new[] { "5" + new string('x', 80), "5" + new string('y', 80), "5" + "fim".PadRight(80) }, new[] { linhas[8], linhas[9], linhas[10] });
 
-        // Simples Nacional overrides the exigibility code, an RPS may have no taker, and a name
-        // with a dot gets no ".txt".
+        // Exigibility 6 keeps its own code, Simples Nacional overrides the exigibility code, an RPS
+        // may have no taker, and a name with a dot gets no ".txt".
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 6;
         envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = 1;
         envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador = null;
         envio.Arquivo = "lote.v2";
         plugin.LinxEnviarLoteRps(envio, url, null, ref resposta);
         linhas = File.ReadAllLines(Path.Combine(url, "lote.v2"));
+        Assert.StartsWith("4" + "0620100" + "SP3550308" + "R2", linhas[3]);
         Assert.StartsWith("3" + new string(' ', 94) + "0000000000", linhas[6]);
         Assert.StartsWith("4" + "0620100" + "  0000000" + "A5", linhas[7]);
     }

@@ -99,11 +99,10 @@ namespace plugins
             Log.WriteLine("Caminho com arquivo = " + path);
 
             //Txt
-            StreamWriter txt = new StreamWriter(path);
             // Registro writes every line of the fixed-width file. The writer must stay open until
-            // it returns, and Close flushes the buffered text to disk.
-            Registro(txt, envio);
-            txt.Close();
+            // it returns, and disposing it flushes the buffered text to disk, even when it throws.
+            using (StreamWriter txt = new StreamWriter(path))
+                Registro(txt, envio);
 
             // Code 00 only confirms that the file was written locally. Nothing has been sent to or
             // accepted by the municipality at this point.
@@ -707,6 +706,7 @@ namespace plugins
                 string logradouro_bairro = "";
                 string logradouro_uf = "";
                 string logradouro_CEP = "";
+                municipioTomador = "";
                 int tomadorCodigoMunicipio = 0;
 
                 int LogradouroCodMunicipio = 0;
@@ -750,7 +750,7 @@ namespace plugins
 
                     // The municipality name comes from the complement whose serie, number and type
                     // all match this RPS. If several match, the last one wins, and if none match,
-                    // the previous RPS's name is kept.
+                    // the name is left blank.
                     for (int z = 0; z < envio.ComplementoRps.Length; z++)
                     {
                         tcIdentificacaoRps nomeMunicipio = envio.ComplementoRps[z].IdentificacaoRps;

@@ -677,22 +677,21 @@ namespace plugins
             for (int j = 0; j < lote.ListaRps.Length; j++)
             {
 
-                tcInfDeclaracaoPrestacaoServico i = lote.ListaRps[j].InfDeclaracaoPrestacaoServico;
+                tcInfDeclaracaoPrestacaoServico s = lote.ListaRps[j].InfDeclaracaoPrestacaoServico;
 
                 // The provider's municipality decides below whether the service counts as local.
                 int prestadorCodigoMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-                int codigoMunicipioPrestacao = i.Servico.CodigoMunicipio;
-                int municipioTomadorServico = i.Tomador?.Endereco?.CodigoMunicipio ?? 0;
+                int codigoMunicipioPrestacao = s.Servico.CodigoMunicipio;
+                int municipioTomadorServico = s.Tomador?.Endereco?.CodigoMunicipio ?? 0;
 
-                tcInfDeclaracaoPrestacaoServico s = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico;
                 tcValoresDeclaracaoServico valores = s.Servico.Valores;
-                tcIdentificacaoRps id = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps;
+                tcIdentificacaoRps id = s.Rps.IdentificacaoRps;
 
                 string itemListaServico = s.Servico.ItemListaServico;
 
                 // Each RPS begins with a "2RPS  " line holding the RPS number (12 digits) and its
                 // emission date.
-                txt.WriteLine("2RPS  " + num(i.Rps.IdentificacaoRps.Numero, 12) + data(i.Rps.DataEmissao));
+                txt.WriteLine("2RPS  " + num(id.Numero, 12) + data(s.Rps.DataEmissao));
 
                 string endereco_num = "";
                 string tomadorCpfCnpj = "";

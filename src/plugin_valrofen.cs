@@ -752,8 +752,8 @@ namespace plugins
                     // the name is left blank.
                     for (int z = 0; z < envio.ComplementoRps.Length; z++)
                     {
-                        tcIdentificacaoRps nomeMunicipio = envio.ComplementoRps[z].IdentificacaoRps;
-                        if (nomeMunicipio.Numero.Equals(id.Numero) && nomeMunicipio.Serie.Equals(id.Serie) && nomeMunicipio.Tipo.Equals(id.Tipo))
+                        tcIdentificacaoRps idComplemento = envio.ComplementoRps[z].IdentificacaoRps;
+                        if (idComplemento.Numero.Equals(id.Numero) && idComplemento.Serie.Equals(id.Serie) && idComplemento.Tipo.Equals(id.Tipo))
                             municipioTomador = envio.ComplementoRps[z].NomeMunicipioTomador;
                     }
                 }

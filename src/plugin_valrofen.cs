@@ -174,12 +174,8 @@ namespace plugins
                 Directory.CreateDirectory(url + @"\" + DIR_RETORNO + Cnpj);
             }
 
-            string[] arquivos = null;
-            string nomeArquivos = envio.Arquivo;
-
-
             /** Pesquisa RPS em varios arquivos*/
-            arquivos = retornaArquivos(nomeArquivos);
+            string[] arquivos = retornaArquivos(envio.Arquivo);
 
             //-------------------------------------------------------------------------------
             /** Pesquisa RPS em varios arquivos */

@@ -795,10 +795,10 @@ namespace plugins
                         exigibilidadeISS = "9";
                         break;
                     case 6:
-                        exigibilidadeISS = "2"; //2
+                        exigibilidadeISS = "2";
                         break;
                     case 7:
-                        exigibilidadeISS = "3"; //3
+                        exigibilidadeISS = "3";
                         break;
                 }
 
